@@ -1,0 +1,106 @@
+using System;
+using System.Activities;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Threading;
+using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Blob;
+
+namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
+{
+    public sealed class AcquireLeaseBlob : AsyncCodeActivity<string>
+    {
+        [RequiredArgument]
+        [DefaultValue("Microsoft.WindowsAzure.Plugins.Diagnostics.ConnectionString")]
+        [Category("CloudBlob")]
+        public InArgument<string> ConfigurationName { get; set; }
+
+        [Category("CloudBlob")]
+        [RequiredArgument]
+        [DefaultValue(null)]
+        public InArgument<string> BlobAddress { get; set; }
+
+        [RequiredArgument]
+        [DefaultValue(null)]
+        [Category("CloudBlob")]
+        public InArgument<string> ProposedLeaseId { get; set; }
+
+        [RequiredArgument]
+        [DefaultValue(null)]
+        [Category("CloudBlob")]
+        public InArgument<TimeSpan> LeaseTime { get; set; }
+
+        [Category("CloudBlob")]
+        [RequiredArgument]
+        [DefaultValue("00:00:00")]
+        public InArgument<TimeSpan> RetryTime { get; set; }
+
+        public AcquireLeaseBlob()
+        {
+            ConfigurationName = "Microsoft.WindowsAzure.Plugins.Diagnostics.ConnectionString";
+        }
+
+        protected override void CacheMetadata(CodeActivityMetadata metadata)
+        {
+            base.CacheMetadata(metadata);
+
+            var configurationNameArgument = new RuntimeArgument("ConfigurationName", typeof(string), ArgumentDirection.In, true);
+            metadata.Bind(ConfigurationName, configurationNameArgument);
+
+            var blobAddressArgument = new RuntimeArgument("BlobAddress", typeof(string), ArgumentDirection.In, true);
+            metadata.Bind(BlobAddress, blobAddressArgument);
+
+            var leaseTimeArgument = new RuntimeArgument("LeaseTime", typeof(TimeSpan), ArgumentDirection.In, true);
+            metadata.Bind(LeaseTime, leaseTimeArgument);
+
+            var proposedLeaseIdArgument = new RuntimeArgument("ProposedLeaseId", typeof(string), ArgumentDirection.In, true);
+            metadata.Bind(ProposedLeaseId, proposedLeaseIdArgument);
+
+            var retryTimeArgument = new RuntimeArgument("RetryTime", typeof(TimeSpan), ArgumentDirection.In);
+            metadata.Bind(RetryTime, retryTimeArgument);
+
+            metadata.SetArgumentsCollection(new Collection<RuntimeArgument>
+                                                {
+                                                    configurationNameArgument,
+                                                    blobAddressArgument,
+                                                    leaseTimeArgument,
+                                                    proposedLeaseIdArgument,
+                                                    retryTimeArgument
+                                                });
+
+        }
+
+        protected override IAsyncResult BeginExecute(AsyncCodeActivityContext context, AsyncCallback callback, object state)
+        {
+            var cloudStorageAccount = StorageAccountHelper.GetCloudStorageAccount(ConfigurationName.Get(context));
+            var cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
+            var blob = cloudBlobClient.GetBlockBlobReference(BlobAddress.Get(context));
+            context.UserState = blob;
+            var delegateResult = blob.BeginAcquireLease(LeaseTime.Get(context), ProposedLeaseId.Get(context), callback,
+                                                        state);
+            return delegateResult;
+        }
+
+        protected override string EndExecute(AsyncCodeActivityContext context, IAsyncResult result)
+        {
+            var blob = (CloudBlockBlob)context.UserState;
+            try
+            {
+                var leaseId = blob.EndAcquireLease(result);
+                return leaseId;
+            }
+            catch (StorageException se)
+            {
+                if (se.RequestInformation.HttpStatusCode == 409)
+                {
+                    Trace.WriteLine(string.Format("AcquireLease conflict - sleeping for {0}]", RetryTime.Get(context)));
+                    Thread.Sleep(RetryTime.Get(context));
+                    return null;
+                }
+                throw;
+            }
+            
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
+{
+    public enum EventStatus
+    {
+        init,
+        inprocess,
+        completed,
+        aborted,
+        canceled
+    }
+}

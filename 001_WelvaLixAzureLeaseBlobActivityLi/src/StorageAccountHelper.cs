@@ -1,0 +1,67 @@
+namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
+{
+    using System;
+    using System.Configuration;
+
+    using Microsoft.WindowsAzure;
+    using Microsoft.WindowsAzure.ServiceRuntime;
+    using Microsoft.WindowsAzure.Storage;
+
+    public sealed class StorageAccountHelper
+    {
+        internal const string DefaultStorageConfigurationName =
+            "Microsoft.WindowsAzure.Plugins.Diagnostics.ConnectionString";
+
+        public static string GetConfigString(string configName)
+        {
+            var roleEnvExists = false;
+            try
+            {
+                roleEnvExists = RoleEnvironment.IsAvailable;
+            }
+            catch
+            {
+                // Not important where the exception cames from, mark it as not existing
+            }
+            var result = roleEnvExists ? RoleEnvironment.GetConfigurationSettingValue(configName) :
+                ConfigurationManager.AppSettings.Get(configName);
+            return result;
+        }
+        public static CloudStorageAccount GetCloudStorageAccount(string configurationName)
+        {
+            // Given a Connection String or it's immediate value, returns a CloudStorageAccount object
+            if (configurationName.IndexOf('=') > 0) 
+                return 
+                    CloudStorageAccount.Parse(configurationName);
+            // Not a connection string then what is?
+            return 
+                CloudStorageAccount.Parse(GetConfigString(configurationName));
+        }
+        public static Uri AppendPathToUri(Uri uri, string relativeOrAbslouteUri, string sep)
+        {
+            // The given string is an absolute uri?
+            Uri result;
+            if (Uri.TryCreate(relativeOrAbslouteUri, UriKind.Absolute, out result) &&
+                (result.Scheme == Uri.UriSchemeHttp || result.Scheme == Uri.UriSchemeHttps))
+            {
+                if (uri.IsBaseOf(result))
+                    return result;
+                var absolute = new Uri(relativeOrAbslouteUri);
+                return new Uri(uri, absolute.AbsolutePath);
+            }
+            var ub = new UriBuilder(uri);
+            string relUri;
+            if (ub.Path.EndsWith(sep))
+            {
+                relUri = relativeOrAbslouteUri;
+            }
+            else
+            {
+                relUri = sep + relativeOrAbslouteUri;
+            }
+            string relUri1 = Uri.EscapeUriString(relUri);
+            ub.Path = ub.Path + relUri1;
+            return ub.Uri;
+        }
+    }
+}
