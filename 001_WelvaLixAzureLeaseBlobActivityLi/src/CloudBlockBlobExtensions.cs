@@ -18,7 +18,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
     {
         public static CloudBlobClient BlobClient(string account)
         {
-            if (string.IsNullOrEmpty(nameof(account))) throw new ArgumentNullException(nameof(account));
+            if (string.IsNullOrEmpty(account)) throw new ArgumentNullException(nameof(account));
             // The client is created for the storage account that StorageAccountHelper returns for
             // the given value.
             return StorageAccountHelper.GetCloudStorageAccount(account).CreateCloudBlobClient();
