@@ -85,6 +85,14 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Tests
             Assert.Equal("inprocess", stream.GetStreamStatus());
             Assert.Equal(new[] { "inprocess", "inprocess" }, stream.GetStreamStatus("1.01"));
             Assert.Equal(new[] { "inprocess", "inprocess", "init", "inprocess" }, stream.GetStreamStatus(child));
+
+            // Thread 30 still runs; thread 3 is done.
+            var threads = EventStreamProcess.Create("process", "p2")
+                .Add(new EventP { Name = "t", Id = "3.01", Status = "completed" })
+                .Add(new EventP { Name = "u", Id = "30.01", Status = "inprocess" });
+            Assert.True(threads.IsThreadDone(Event(threads, "3.01")));
+            Assert.True(threads.IsDone(new List<string> { "3" }));
+            Assert.Equal(new[] { "completed" }, threads.GetStreamStatus(Event(threads, "3.01")));
         }
 
         [Fact]

@@ -2,8 +2,8 @@
  * Queries and inspects an XML event stream: a root element whose Event children carry name, id,
  * status, prev and next attributes. The first Event is treated as the root of the stream, and its
  * next attribute lists thread IDs separated by '|'. An event belongs to a thread when its dotted
- * id starts with that thread's ID. Most queries are XPath templates filled in with string.Format
- * and run against EventStream. An event counts as done when its status is completed, aborted or
+ * id is that thread's ID or starts with it and a dot. Most queries are XPath templates filled in
+ * with string.Format and run against EventStream. An event counts as done when its status is completed, aborted or
  * canceled.
  */
 using System;
@@ -16,7 +16,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
 {
     public class EventStreamProcess
     {
-        public const string SelectEvents = "./Event/@id='{1}'";
+        public const string SelectEvents = "./Event[@id='{0}']";
 
         /// <summary>
         /// Each template takes the event name as {0} and the id as {1}, which go inside
@@ -109,7 +109,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
         {
             foreach (var id in ids)
             {
-                var element = EventStream.XPathSelectElement(string.Format("./Event[starts-with(@id,'{0}') and (@status='init' or @status='inprocess')]", id));
+                var element = EventStream.XPathSelectElement(string.Format("./Event[(@id='{0}' or starts-with(@id,'{0}.')) and (@status='init' or @status='inprocess')]", id));
                 if (element != null)
                     return false;
             }
@@ -160,7 +160,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
         {
             string id = ThreadId(element);
 
-            return EventStream.XPathSelectElement(string.Format("./Event[starts-with(@id,'{0}') and (@status='init' or @status='inprocess')]", id)) == null;
+            return EventStream.XPathSelectElement(string.Format("./Event[(@id='{0}' or starts-with(@id,'{0}.')) and (@status='init' or @status='inprocess')]", id)) == null;
         }
 
         /// <summary>
@@ -195,12 +195,13 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
         }
 
         /// <summary>
-        /// Works like the string overload, using the thread ID taken from the element's id.
+        /// Works like the string overload for the events of the element's thread: the thread ID
+        /// taken from the element's id, and the ids under it after a dot.
         /// </summary>
         public List<string> GetStreamStatus(XElement element)
         {
             var threadId = ThreadId(element);
-            return EventStream.Elements("Event").Where(e => e.Attribute("id").Value.StartsWith(threadId)).Select(e => e.Attribute("status").Value).ToList();
+            return EventStream.Elements("Event").Where(e => e.Attribute("id").Value == threadId || e.Attribute("id").Value.StartsWith(threadId + ".")).Select(e => e.Attribute("status").Value).ToList();
         }
     }
 }

@@ -77,7 +77,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
                 while (!esp.IsRoot(currEvent))
                 {
                     // from curr event find parent <Event id="prev" state="inprocess
-                    Trace.WriteLine("EventStream.UpdateStatus: {0}", currEvent.ToString());
+                    Trace.WriteLine(string.Format("EventStream.UpdateStatus: {0}", currEvent.ToString()));
                     currEvent =
                         esp
                             .EventStream
