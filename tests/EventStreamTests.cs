@@ -110,6 +110,9 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Tests
             Assert.Null(Event(stream, "1.0").Attribute("msg"));
             Assert.True(stream.IsDone());
             Assert.Throws<ArgumentException>(() => stream.Update(stream.EventStream, "status", "completed"));
+
+            var single = EventStreamProcess.Create("process", "p2").Add(new EventP { Name = "root", Id = "1.0", Status = "inprocess" });
+            Assert.Equal("completed", single.Update(Event(single, "1.0"), "status", "completed").GetStreamStatus());
         }
 
         [Fact]

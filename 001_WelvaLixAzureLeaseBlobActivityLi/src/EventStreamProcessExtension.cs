@@ -103,7 +103,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
                     }
                 }
                 // until ROOT event ?
-                if (esp.IsRoot(currEvent))
+                if (esp.IsRoot(currEvent) && currEvent.Attribute("next") != null)
                 {
                     // has 1 or more children <Event id="0.0.0" next="1.0.0 | 2.0.0 | 3.0.0" state="completed"
                     // then if isChildDone(next) set "completed"
