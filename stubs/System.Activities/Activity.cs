@@ -92,30 +92,6 @@ namespace System.Activities
         }
     }
 
-    public abstract class NativeActivity : Activity
-    {
-        protected virtual bool CanInduceIdle
-        {
-            get { return false; }
-        }
-
-        protected virtual void CacheMetadata(NativeActivityMetadata metadata)
-        {
-        }
-
-        protected abstract void Execute(NativeActivityContext context);
-
-        internal override void InternalCacheMetadata(WorkflowRun run)
-        {
-            CacheMetadata(new NativeActivityMetadata(this, run));
-        }
-
-        internal override void InternalExecute(ActivityInstance instance)
-        {
-            Execute(new NativeActivityContext(instance));
-        }
-    }
-
     public abstract class NativeActivity<TResult> : Activity<TResult>
     {
         protected virtual bool CanInduceIdle
