@@ -125,7 +125,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Tests
         }
     }
 
-    public class StrimgExtensionTests
+    public class StringExtensionTests
     {
         [Fact]
         public void IncrementAddsToTheLastDottedPartTwoDigitsWide()
