@@ -55,16 +55,16 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
         }
         public static XElement ToXml(this EventP obj)
         {
-            var xMlSerializerNamespaces = new XmlSerializerNamespaces();
+            var xmlSerializerNamespaces = new XmlSerializerNamespaces();
 
             // Mapping the empty prefix to the empty namespace keeps the serializer from adding xsi
             // and xsd namespace declarations to the element.
-            xMlSerializerNamespaces.Add("", "");
+            xmlSerializerNamespaces.Add("", "");
 
             using (var ms = new MemoryStream())
             {
                 var serializer = new XmlSerializer(typeof(EventP));
-                serializer.Serialize(ms, obj, xMlSerializerNamespaces);
+                serializer.Serialize(ms, obj, xmlSerializerNamespaces);
                 // Rewinds the stream so the reader parses the serialized bytes from the start.
                 ms.Position = 0;
                 using (var r = System.Xml.XmlReader.Create(ms))

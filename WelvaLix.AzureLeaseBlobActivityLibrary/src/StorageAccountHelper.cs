@@ -37,27 +37,27 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
             return 
                 CloudStorageAccount.Parse(GetConfigString(configurationName));
         }
-        public static Uri AppendPathToUri(Uri uri, string relativeOrAbslouteUri, string sep)
+        public static Uri AppendPathToUri(Uri uri, string relativeOrAbsoluteUri, string sep)
         {
             // The given string is an absolute uri?
             Uri result;
-            if (Uri.TryCreate(relativeOrAbslouteUri, UriKind.Absolute, out result) &&
+            if (Uri.TryCreate(relativeOrAbsoluteUri, UriKind.Absolute, out result) &&
                 (result.Scheme == Uri.UriSchemeHttp || result.Scheme == Uri.UriSchemeHttps))
             {
                 if (uri.IsBaseOf(result))
                     return result;
-                var absolute = new Uri(relativeOrAbslouteUri);
+                var absolute = new Uri(relativeOrAbsoluteUri);
                 return new Uri(uri, absolute.AbsolutePath);
             }
             var ub = new UriBuilder(uri);
             string relUri;
             if (ub.Path.EndsWith(sep))
             {
-                relUri = relativeOrAbslouteUri;
+                relUri = relativeOrAbsoluteUri;
             }
             else
             {
-                relUri = sep + relativeOrAbslouteUri;
+                relUri = sep + relativeOrAbsoluteUri;
             }
             string relUri1 = Uri.EscapeUriString(relUri);
             ub.Path = ub.Path + relUri1;
