@@ -41,7 +41,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
             {
                 // A 409 Conflict means another lease is active, so null tells the caller to retry.
                 // Every other storage failure is rethrown unchanged.
-                if (e.RequestInformation.HttpStatusCode == (int)(System.Net.HttpStatusCode.Conflict))
+                if (e.RequestInformation.HttpStatusCode == (int)System.Net.HttpStatusCode.Conflict)
                     return null;
                 throw;
             }

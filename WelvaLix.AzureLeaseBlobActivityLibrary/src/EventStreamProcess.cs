@@ -173,8 +173,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
             {
                 var element = EventStream.Elements("Event").ElementAt(0);
                 if (element.Attribute("prev") != null) throw new ArgumentException("Internal error: The root event must not have attribute 'prev'");
-                List<string> events = element.Attribute("next").Value.Split("|".ToCharArray()).ToList();
-                return events.Select(s => s.Trim()).ToList();
+                return element.Attribute("next").Value.Split("|".ToCharArray()).Select(s => s.Trim()).ToList();
             }
         }
 

@@ -89,7 +89,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
                     }
                     // if has 1 or more children <Event id="-" next="1 | 2 | n"
                     var nexts =
-                        currEvent.Attribute("next").Value.Split('|').ToList().Select(s => s.Trim()).ToList();
+                        currEvent.Attribute("next").Value.Split('|').Select(s => s.Trim()).ToList();
                     if (nexts.Count == 1 || esp.IsDone(nexts))
                     {
                         if (element.Attribute("status") != null && element.Attribute("status").Value != "completed")
@@ -109,7 +109,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
                     // then if isChildDone(next) set "completed"
                     // list elems of next attribute of currEvent
                     var nexts =
-                        currEvent.Attribute("next").Value.Split('|').ToList().Select(s => s.Trim()).ToList();
+                        currEvent.Attribute("next").Value.Split('|').Select(s => s.Trim()).ToList();
 
                     if (nexts.Count == 1 || esp.IsDone(nexts))
                     {

@@ -23,9 +23,8 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
             {
                 // Not important where the exception cames from, mark it as not existing
             }
-            var result = roleEnvExists ? RoleEnvironment.GetConfigurationSettingValue(configName) :
+            return roleEnvExists ? RoleEnvironment.GetConfigurationSettingValue(configName) :
                 ConfigurationManager.AppSettings.Get(configName);
-            return result;
         }
         public static CloudStorageAccount GetCloudStorageAccount(string configurationName)
         {
@@ -46,8 +45,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
             {
                 if (uri.IsBaseOf(result))
                     return result;
-                var absolute = new Uri(relativeOrAbsoluteUri);
-                return new Uri(uri, absolute.AbsolutePath);
+                return new Uri(uri, result.AbsolutePath);
             }
             var ub = new UriBuilder(uri);
             string relUri;
@@ -59,8 +57,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
             {
                 relUri = sep + relativeOrAbsoluteUri;
             }
-            string relUri1 = Uri.EscapeUriString(relUri);
-            ub.Path = ub.Path + relUri1;
+            ub.Path = ub.Path + Uri.EscapeUriString(relUri);
             return ub.Uri;
         }
     }

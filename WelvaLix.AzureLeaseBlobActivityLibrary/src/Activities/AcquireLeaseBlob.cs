@@ -77,9 +77,8 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
             var cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
             var blob = cloudBlobClient.GetBlockBlobReference(BlobAddress.Get(context));
             context.UserState = blob;
-            var delegateResult = blob.BeginAcquireLease(LeaseTime.Get(context), ProposedLeaseId.Get(context), callback,
-                                                        state);
-            return delegateResult;
+            return blob.BeginAcquireLease(LeaseTime.Get(context), ProposedLeaseId.Get(context), callback,
+                                          state);
         }
 
         protected override string EndExecute(AsyncCodeActivityContext context, IAsyncResult result)
@@ -87,8 +86,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
             var blob = (CloudBlockBlob)context.UserState;
             try
             {
-                var leaseId = blob.EndAcquireLease(result);
-                return leaseId;
+                return blob.EndAcquireLease(result);
             }
             catch (StorageException se)
             {

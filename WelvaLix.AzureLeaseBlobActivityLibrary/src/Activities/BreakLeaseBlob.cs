@@ -53,16 +53,14 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
             var cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
             var blob = cloudBlobClient.GetBlockBlobReference(BlobAddress.Get(context));
             context.UserState = blob;
-            var delegateResult = blob.BeginBreakLease(LeaseTime.Get(context),
-                                                            callback, state);
-            return delegateResult;
+            return blob.BeginBreakLease(LeaseTime.Get(context),
+                                              callback, state);
         }
 
         protected override TimeSpan EndExecute(AsyncCodeActivityContext context, IAsyncResult result)
         {
             var blob = (CloudBlockBlob)context.UserState;
-            var timeLeft = blob.EndBreakLease(result);
-            return timeLeft;
+            return blob.EndBreakLease(result);
         }
     }
 }

@@ -74,10 +74,9 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
             var cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
             var blob = cloudBlobClient.GetBlockBlobReference(BlobAddress.Get(context));
             context.UserState = blob;
-            var delegateResult = blob.BeginChangeLease(ProposedLeaseId.Get(context),
-                                                            AccessCondition.GenerateLeaseCondition(LeaseId.Get(context)),
-                                                            callback, state);
-            return delegateResult;
+            return blob.BeginChangeLease(ProposedLeaseId.Get(context),
+                                              AccessCondition.GenerateLeaseCondition(LeaseId.Get(context)),
+                                              callback, state);
         }
 
         protected override string EndExecute(AsyncCodeActivityContext context, IAsyncResult result)
@@ -85,8 +84,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
             var blob = (CloudBlockBlob)context.UserState;
             try
             {
-                var leaseId = blob.EndChangeLease(result);
-                return leaseId;
+                return blob.EndChangeLease(result);
             }
             catch (StorageException se)
             {

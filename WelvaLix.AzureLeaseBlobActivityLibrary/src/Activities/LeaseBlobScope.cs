@@ -64,7 +64,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
             {
                 if (this.activities == null)
                 {
-                    ValidatingCollection<Activity> activities = new ValidatingCollection<Activity>
+                    this.activities = new ValidatingCollection<Activity>
                     {
                         // disallow null values
                         OnAddValidationCallback = delegate(Activity item)
@@ -75,7 +75,6 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
                             }
                         }
                     };
-                    this.activities = activities;
                 }
                 return this.activities;
             }
@@ -91,7 +90,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
             {
                 if (this.variables == null)
                 {
-                    ValidatingCollection<Variable> variables = new ValidatingCollection<Variable>
+                    this.variables = new ValidatingCollection<Variable>
                     {
                         // disallow null values
                         OnAddValidationCallback = delegate(Variable item)
@@ -102,7 +101,6 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
                             }
                         }
                     };
-                    this.variables = variables;
                 }
                 return this.variables;
             }
@@ -248,7 +246,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
             // The hint normally equals the index of the child that just finished. For example,
             // after child 0 completes with hint 0, child 1 is scheduled and 1 is stored. When the
             // hint doesn't match, the index is looked up with IndexOf.
-            int nextIndex = (this.lastIndexHint.Get(context));
+            int nextIndex = this.lastIndexHint.Get(context);
             if (nextIndex >= this.Activities.Count || this.Activities[nextIndex] != completedInstance.Activity)
             {
                 nextIndex = this.Activities.IndexOf(completedInstance.Activity);

@@ -54,9 +54,8 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
             var cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
             var blob = cloudBlobClient.GetBlockBlobReference(BlobAddress.Get(context));
             context.UserState = blob;
-            var delegateResult = blob.BeginReleaseLease(AccessCondition.GenerateLeaseCondition(LeaseId.Get(context)),
-                                                            callback, state);
-            return delegateResult;
+            return blob.BeginReleaseLease(AccessCondition.GenerateLeaseCondition(LeaseId.Get(context)),
+                                              callback, state);
         }
 
         protected override void EndExecute(AsyncCodeActivityContext context, IAsyncResult result)
