@@ -88,7 +88,7 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary.Activities
             }
             catch (StorageException se)
             {
-                if (se.RequestInformation.HttpStatusCode == 409)
+                if (se.RequestInformation.HttpStatusCode == (int)System.Net.HttpStatusCode.Conflict)
                 {
                     Trace.WriteLine(string.Format("AcquireLease conflict - sleeping for {0}]", RetryTime.Get(context)));
                     Thread.Sleep(RetryTime.Get(context));
