@@ -25,20 +25,20 @@ namespace WelvaLix.AzureLeaseBlob.ActivityLibrary
 
         public static EventStreamProcess AddAndLink(this EventStreamProcess esp, XElement element, string linkId)
         {
-            XElement rootEvent = esp.EventStream.XPathSelectElement($"./Event[@id='{linkId}']");
-            if (rootEvent == null) throw new NullReferenceException($"Event '{linkId}' doesn\'t exist in the EventStream");
+            XElement linkEvent = esp.EventStream.XPathSelectElement($"./Event[@id='{linkId}']");
+            if (linkEvent == null) throw new NullReferenceException($"Event '{linkId}' doesn\'t exist in the EventStream");
 
-            if (rootEvent.Attribute("next") == null || string.IsNullOrEmpty(rootEvent.Attribute("next").Value))
-                rootEvent.SetAttributeValue("next", element.Attribute("id").Value);
+            if (linkEvent.Attribute("next") == null || string.IsNullOrEmpty(linkEvent.Attribute("next").Value))
+                linkEvent.SetAttributeValue("next", element.Attribute("id").Value);
             else
             {
-                XAttribute eventList = rootEvent.Attribute("next");
+                XAttribute eventList = linkEvent.Attribute("next");
                 eventList.Value = eventList.Value + " | " + element.Attribute("id").Value;
             }
 
             element.SetAttributeValue("prev", linkId);
 
-            rootEvent.SetAttributeValue("timestamp", DateTime.UtcNow.ToString());
+            linkEvent.SetAttributeValue("timestamp", DateTime.UtcNow.ToString());
 
             esp.EventStream.Add(element);
 
